@@ -47,7 +47,7 @@ public sealed class BackgroundTaskManager : IBackgroundTaskManager
         if (entry is null)
             return Task.CompletedTask;
 
-        Update(entry, info => info.IsCompleted ? info : info with { IsCancellationRequested = true });
+        Update(entry, info => info with { IsCancellationRequested = true });
         entry.Cancellation.Cancel();
         return entry.Run;
     }
@@ -82,6 +82,9 @@ public sealed class BackgroundTaskManager : IBackgroundTaskManager
     {
         lock (_gate)
         {
+            // A completed task's snapshot is final.
+            if (entry.Info.IsCompleted)
+                return;
             var info = change(entry.Info);
             if (info == entry.Info)
                 return;
@@ -100,12 +103,9 @@ public sealed class BackgroundTaskManager : IBackgroundTaskManager
         public Task Run { get; set; } = Task.CompletedTask;
     }
 
-    /// <summary>
-    /// Reports synchronously, so no report lands after completion.
-    /// </summary>
     private sealed class ProgressReporter(BackgroundTaskManager manager, Entry entry) : IProgress<double>
     {
         public void Report(double value)
-            => manager.Update(entry, info => info.IsCompleted ? info : info with { Progress = value });
+            => manager.Update(entry, info => info with { Progress = value });
     }
 }
